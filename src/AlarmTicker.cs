@@ -60,7 +60,7 @@ public class AlarmTicker : MonoBehaviour
     {
         switch (alarm.Message)
         {
-            case MessageMode.Silent:
+            case MessageMode.None:
                 return false;
             case MessageMode.Show:
                 return true;
@@ -81,7 +81,7 @@ public class AlarmTicker : MonoBehaviour
         var view = game.ViewController;
         if (view == null)
             return;
-        if (alarm.Warp != WarpAction.Off)
+        if (alarm.Warp != WarpAction.DoNothing)
             view.TimeWarp?.StopTimeWarp(stopWarpRate: true);
         if (alarm.Warp == WarpAction.PauseGame)
             view.SetPause(isPaused: true);

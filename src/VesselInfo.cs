@@ -4,6 +4,7 @@
  * main body.
  */
 using System;
+using System.Linq;
 using KSP.Game;
 using KSP.Sim.impl;
 
