@@ -124,9 +124,8 @@ public class Component : Object
     {
         if (!includeInactive && !t.gameObject.activeInHierarchy)
             return [];
-        return t.gameObject.GetComponent<T>() is { } own
-            ? t.Children.SelectMany(c => InChildren<T>(c, includeInactive)).Prepend(own)
-            : t.Children.SelectMany(c => InChildren<T>(c, includeInactive));
+        var below = t.Children.SelectMany(c => InChildren<T>(c, includeInactive));
+        return t.gameObject.GetComponent<T>() is { } own ? below.Prepend(own) : below;
     }
 }
 
