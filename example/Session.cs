@@ -355,14 +355,14 @@ public sealed class Session : IDisposable
     public void Dispose()
     {
         Unload();
-        foreach (var window in Object.FindObjectsByType<UIDocument>())
+        foreach (var window in Object.FindObjectsByType<UIDocument>(FindObjectsSortMode.None))
             Object.Destroy(window.gameObject);
         Object.Destroy(_map);
     }
 
     /// <summary>Shown windows, oldest first.</summary>
     public static IEnumerable<UIDocument> Windows() =>
-        Object.FindObjectsByType<UIDocument>().Where(w => w.rootVisualElement.style.display != DisplayStyle.None);
+        Object.FindObjectsByType<UIDocument>(FindObjectsSortMode.None).Where(w => w.rootVisualElement.style.display != DisplayStyle.None);
 
     private static IEnumerable<VisualElement> Shown(VisualElement element) =>
         element.style.display == DisplayStyle.None

@@ -82,8 +82,8 @@ public class MarkerAlarmButton
         // rescans going while the game is paused.
         if (Time.unscaledTime >= _nextScan)
         {
-            _markers = Object.FindObjectsByType<KSP.Map.Map3DOrbitalMarker>();
-            _gizmos = Object.FindObjectsByType<MapManeuverGizmo>();
+            _markers = Object.FindObjectsByType<KSP.Map.Map3DOrbitalMarker>(FindObjectsSortMode.None);
+            _gizmos = Object.FindObjectsByType<MapManeuverGizmo>(FindObjectsSortMode.None);
             _nextScan = Time.unscaledTime + 0.25f;
         }
 
@@ -327,7 +327,7 @@ public class MarkerAlarmButton
         {
             // The map keeps each gizmo in the same sibling slot as its node in the manager's list,
             // so if the id ever stops lining up, order is still right while the counts match.
-            var ordered = Object.FindObjectsByType<MapManeuverGizmo>()
+            var ordered = Object.FindObjectsByType<MapManeuverGizmo>(FindObjectsSortMode.None)
                 .OrderBy(g => g.transform.GetSiblingIndex()).ToList();
             var index = ordered.IndexOf(gizmo);
             if (ordered.Count == nodes.Count && index >= 0) node = nodes[index];

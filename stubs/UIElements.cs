@@ -235,7 +235,7 @@ public class UIDocument : MonoBehaviour
 
     internal static void RunSchedules()
     {
-        foreach (var document in FindObjectsByType<UIDocument>())
+        foreach (var document in FindObjectsByType<UIDocument>(FindObjectsSortMode.None))
             document.rootVisualElement.RunSchedule(Time.unscaledTime);
     }
 }

@@ -44,7 +44,7 @@ namespace UitkForKsp2.API
         /// <summary>A GameObject named by the window id shows the root; an open window with that id is replaced.</summary>
         public static UIDocument Create(WindowOptions options, VisualElement root)
         {
-            foreach (var open in UnityEngine.Object.FindObjectsByType<UIDocument>())
+            foreach (var open in UnityEngine.Object.FindObjectsByType<UIDocument>(FindObjectsSortMode.None))
             {
                 if (open.name == options.WindowId)
                     UnityEngine.Object.Destroy(open.gameObject);

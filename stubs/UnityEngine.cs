@@ -38,7 +38,7 @@ public class Object
     public static void DontDestroyOnLoad(Object target) { }
 
     /// <summary>Live objects of the type, in creation order; components of inactive objects are left out.</summary>
-    public static T[] FindObjectsByType<T>() where T : Object =>
+    public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object =>
         Live.OfType<T>().Where(o => o is not Component c || c.gameObject.activeInHierarchy).ToArray();
 
     private static bool Dead(Object o) => o is null || o._destroyed;
@@ -182,6 +182,8 @@ public class RectTransform : Transform
 
 public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera }
 
+public enum FindObjectsSortMode { None }
+
 public class Canvas : Behaviour
 {
     public RenderMode renderMode { get; set; }
@@ -291,7 +293,7 @@ public static class EngineLoop
     public static void Frame(float seconds)
     {
         Time.Advance(seconds);
-        foreach (var behaviour in Object.FindObjectsByType<MonoBehaviour>())
+        foreach (var behaviour in Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
         {
             // An Update earlier in the frame may have destroyed it.
             if (behaviour != null && behaviour.isActiveAndEnabled)

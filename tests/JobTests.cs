@@ -37,7 +37,7 @@ public class JobTests : SessionTest
         var screen = Session.Unload();
         Assert.DoesNotContain("Alarmy_AlarmClock", screen);
         Assert.DoesNotContain("Alarmy_AlarmEditor", screen);
-        Assert.Empty(Object.FindObjectsByType<AlarmTicker>());
+        Assert.Empty(Object.FindObjectsByType<AlarmTicker>(FindObjectsSortMode.None));
         Assert.DoesNotContain(Session.Windows(), w => w.name is "Alarmy_MarkerButton" or "Alarmy_SoundAnchor");
         Assert.Empty(AlarmyPlugin.Manager.Alarms);
     }

@@ -148,7 +148,7 @@ public class RuleTests : SessionTest
     [Fact]
     public void GizmoWithAnotherIdTakesTheOnlyNode()
     {
-        Object.FindObjectsByType<MapManeuverGizmo>().Single().DataID = new IGGuid(Guid.NewGuid());
+        Object.FindObjectsByType<MapManeuverGizmo>(FindObjectsSortMode.None).Single().DataID = new IGGuid(Guid.NewGuid());
         Assert.Equal(Session.Node.NodeID.ToString("N"), AlarmFromGizmo().NodeId);
         Assert.Contains("matched to its node: only node", Log.ToString());
     }
@@ -156,7 +156,7 @@ public class RuleTests : SessionTest
     [Fact]
     public void GizmosWithOtherIdsTakeTheNodeInTheSameOrder()
     {
-        Object.FindObjectsByType<MapManeuverGizmo>().Single().DataID = new IGGuid(Guid.NewGuid());
+        Object.FindObjectsByType<MapManeuverGizmo>(FindObjectsSortMode.None).Single().DataID = new IGGuid(Guid.NewGuid());
         var second = new ManeuverNodeData { Time = Now + 3000 };
         Session.Ship.SimulationObject.ManeuverPlan.Nodes.Add(second);
         Session.AddGizmo(Guid.NewGuid(), new Rect(1400, 300, 20, 20));
