@@ -104,7 +104,7 @@ namespace Alarmy
                     System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)?.GetValue(null);
                 backend?.GetMethod("SetFlightButtonState",
                         System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)
-                    ?.Invoke(instance, new object[] { "BTN-AlarmyAlarmClock", false });
+                    ?.Invoke(instance, new object[] { AlarmyPlugin.AppButtonId, false });
             }
             catch (Exception e)
             {
