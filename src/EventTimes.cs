@@ -110,11 +110,11 @@ public static class EventTimes
 
         // Holds the node's true anomaly in radians: −ω for the ascending node and π − ω for the
         // descending one.
-        double argP = ascending ? -orbit.argumentOfPeriapsis
-                                : Math.PI - orbit.argumentOfPeriapsis;
+        double trueAnomaly = ascending ? -orbit.argumentOfPeriapsis
+                                       : Math.PI - orbit.argumentOfPeriapsis;
         // Eccentric anomaly at the node, then Kepler's equation for the time after periapsis.
-        double E = 2 * Math.Atan2(Math.Sqrt(1 - e) * Math.Sin(argP / 2),
-                                  Math.Sqrt(1 + e) * Math.Cos(argP / 2));
+        double E = 2 * Math.Atan2(Math.Sqrt(1 - e) * Math.Sin(trueAnomaly / 2),
+                                  Math.Sqrt(1 + e) * Math.Cos(trueAnomaly / 2));
         // Mean anomaly divided by 2π gives the fraction of a period after periapsis; a negative
         // anomaly gives a time before periapsis.
         double dt = (E - e * Math.Sin(E)) / (2 * Math.PI) * orbit.period;
