@@ -233,11 +233,11 @@ public class MarkerAlarmButton
         if (x + IconSize > Screen.width) x = rect.xMin - 2f - IconSize;
         // yMax is the visual top in bottom-left screen space, so the icon rect spans yMax - 26 to
         // yMax and its top lines up with the target's.
-        var bottom = rect.yMax;
-        _iconScreenRect = new Rect(x, bottom - IconSize, IconSize, IconSize);
+        var top = rect.yMax;
+        _iconScreenRect = new Rect(x, top - IconSize, IconSize, IconSize);
         // The y is flipped to a top-down coordinate before conversion into panel space.
         var panel = RuntimePanelUtils.ScreenToPanel(_root.panel,
-            new Vector2(x, Screen.height - bottom));
+            new Vector2(x, Screen.height - top));
 
         _root.style.left = panel.x;
         _root.style.top = panel.y;
